@@ -18,7 +18,7 @@ namespace Treasure
     /// </summary>
     internal static class Hoard
     {
-        private static readonly Random Rng = new Random();
+        private static readonly System.Random Rng = new System.Random();
         /// <summary>Радиус мира, м.</summary>
         private const float WorldRadius = 9800f;
         private const string TagKey = "elralix.Treasure.tag";
