@@ -12,7 +12,6 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 down => new Vector3(0, -1, 0);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float k) => new Vector3(a.x * k, a.y * k, a.z * k);
         public static float Distance(Vector3 a, Vector3 b) =>
             (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
@@ -53,7 +52,6 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        public GameObject gameObject;
     }
 
     public class MonoBehaviour : Component
@@ -69,7 +67,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component, new()
         {
-            T c = new T { gameObject = this, name = name };
+            T c = new T { name = name };
             _components.Add(c);
             return c;
         }

@@ -16,7 +16,6 @@ public struct ZDOID
     public long UserID;
     public uint ID;
     public ZDOID(long user, uint id) { UserID = user; ID = id; }
-    public static readonly ZDOID None = new ZDOID(0, 0);
     public bool IsNone() => UserID == 0 && ID == 0;
     public override string ToString() => UserID + ":" + ID;
 }
@@ -58,7 +57,6 @@ public sealed class ZDO
     public void SetPrefab(int hash) => _prefab = hash;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) => ZDOMan.instance.Move(this, p);
-    public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion r) => _rotation = r;
     public long GetOwner() => _owner;
     public void SetOwner(long uid) => _owner = uid;

@@ -10,13 +10,11 @@ public sealed class AdminCommand
 {
     /// <summary>Первое слово строки в нижнем регистре; пусто для пустой строки.</summary>
     public string Verb = "";
-    public string[] Args = new string[0];
 
     public static AdminCommand Parse(string line)
     {
         string[] words = (line ?? "").Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-        return words.Length == 0 ? new AdminCommand()
-            : new AdminCommand { Verb = words[0].ToLowerInvariant(), Args = words.Skip(1).ToArray() };
+        return new AdminCommand { Verb = words.Length == 0 ? "" : words[0].ToLowerInvariant() };
     }
 }
 
