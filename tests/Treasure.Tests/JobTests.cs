@@ -58,8 +58,8 @@ public class JobTests
     public void Hide_BuriesAChestOnDryLandFarFromPlayersAndAnnouncesIt()
     {
         using var h = new Host();
-        string said = h.Do("location StartTemple 0 0", "location Crypt4 900 300", "key defeated_eikthyr", "join Ann 4000 4000 admin", "say Ann treasure hide");
-        TreasureState s = h.State;
+        TreasureState s = h.Hide();
+        string said = h.Output;
         Assert.True(s.Active);
         Assert.Contains(Biomes.Names[s.Tier], new[] { "Meadows", "BlackForest" });
         Assert.True(World.DryLand((float)s.X, (float)s.Z, out float surface));
@@ -174,10 +174,10 @@ public class JobTests
     {
         using var h = new Host();
         TreasureState s = h.Hide();
-        string said = h.Do("sign");
+        h.Do("sign");
         h.Tick(10);
         Assert.Contains("табличка:\n<color=white>" + Riddle.ForSign(s.Riddle) + "</color>", h.Output);
-        said = h.Do("say Ann treasure remove");
+        string said = h.Do("say Ann treasure remove");
         Assert.Contains("табличка:\n<color=white>Новый клад — через 7 дн.</color>", said);
     }
 
