@@ -335,7 +335,6 @@ namespace treasure
                         catch (Exception e)
                         {
                             MessageBox("Ошибка соединения: " + e.Message + " Проверьте соединение с интернетом и перезапустите приложение");
-                            Android.OS.Process.KillProcess(Android.OS.Process.MyPid());
                             return "Ошибка, проверьте соединение с интернетом и перезапустите приложение";
                         }
 

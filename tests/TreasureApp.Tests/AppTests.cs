@@ -67,11 +67,17 @@ public class AppTests
     }
 
     [Fact]
-    public void NoServer_ShowsTheConnectionBox()
+    public void NoServerOrNoHeartbeat_ShowsTheConnectionBoxUntilOk()
     {
         var p = new Phone(server: false);
         Assert.Contains("Проверьте соединение с интернетом и перезапустите приложение", Dialog.Showing.First().Message);
         Assert.Contains("Связь: Ошибка, проверьте соединение", View(p, "deviceInfo").Text);
+        int kills = Phone.Kills;
+        var q = new Phone(heartbeat: false);
+        Assert.Equal(kills, Phone.Kills);
+        Assert.Contains("Связь: Ошибка, проверьте соединение", View(q, "deviceInfo").Text);
+        q.Do("ok");
+        Assert.Equal(kills + 1, Phone.Kills);
     }
 
     [Fact]

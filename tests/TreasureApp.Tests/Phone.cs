@@ -18,10 +18,12 @@ using treasure;
 sealed class Phone
 {
     private static readonly string Proxy = StartHuntServer();
+    private static readonly string NoHeartbeat = StartEmptyServer();
     public static int Kills;
     public Device Device;
 
-    public Phone(bool server = true, bool gps = true)
+    /// <summary>heartbeat: false puts a server that answers every request with {} in the hunt server's place.</summary>
+    public Phone(bool server = true, bool gps = true, bool heartbeat = true)
     {
         foreach (string name in new[] { "alreadyStarted", "_currentLocation", "_desiredLocation" })
             typeof(MainActivity).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
@@ -29,7 +31,7 @@ sealed class Phone
         Toast.Shown.Clear();
         LocationManager.Device.GpsEnabled = gps;
         Android.OS.Process.Killed = pid => Kills++;
-        WebRequest.DefaultWebProxy = new WebProxy(server ? Proxy : "http://127.0.0.1:1");
+        WebRequest.DefaultWebProxy = new WebProxy(!server ? "http://127.0.0.1:1" : heartbeat ? Proxy : NoHeartbeat);
         Device = new Device();
     }
 
@@ -56,5 +58,22 @@ sealed class Phone
             catch (SocketException) { Thread.Sleep(100); }
         }
         return "http://127.0.0.1:" + port;
+    }
+
+    private static string StartEmptyServer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        byte[] answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\n{}");
+        new Thread(() =>
+        {
+            while (true)
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    client.GetStream().Read(new byte[4096], 0, 4096);
+                    client.GetStream().Write(answer, 0, answer.Length);
+                }
+        }) { IsBackground = true }.Start();
+        return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
