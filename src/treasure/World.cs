@@ -93,9 +93,9 @@ internal static class World
 
     static List<ZDO> ZoneObjects(Vector2s zone)
     {
-        // The sector array is read by reflection once and cached. Later changes to ZDOMan.instance
-        // are not picked up.
-        _bySector ??= (List<ZDO>[])AccessTools.Field(typeof(ZDOMan), "m_objectsBySector").GetValue(ZDOMan.instance);
+        // The sector array is read by reflection from the current ZDOMan.instance, so a world loaded
+        // later in the same session is picked up.
+        _bySector = (List<ZDO>[])AccessTools.Field(typeof(ZDOMan), "m_objectsBySector").GetValue(ZDOMan.instance);
         uint sector = ZoneSystem.SectorToIndex(zone).Sector;
         // Sectors outside the array count as empty.
         List<ZDO> objects = sector < _bySector.Length ? _bySector[sector] : null;

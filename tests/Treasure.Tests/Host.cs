@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using Treasure;
 using Treasure.Core;
 
@@ -29,10 +28,9 @@ sealed class Host : IDisposable
     public TreasureState State => TreasureState.Parse(File.ReadAllText(StatePath));
     public string Output => _out.ToString();
 
-    /// <summary>A new start of the server, as after a restart; the plug-in's cache of the old world's sectors goes.</summary>
+    /// <summary>A new start of the server in the same process, as when a host loads a world again.</summary>
     public void Start()
     {
-        typeof(World).GetField("_bySector", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         Server = new Server(Dir, "W", typeof(Plugin).Assembly.Location);
         Tick();
     }

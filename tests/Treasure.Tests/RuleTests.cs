@@ -142,6 +142,10 @@ public class RuleTests
         Assert.True(Near(1950));
         Put("Player_tombstone", -2000);
         Assert.True(Near(-2000));
+        h.Start();
+        Assert.False(Near(-2000));
+        Put("woodwall", -2000).Set(ZDOVars.s_creator, 5L);
+        Assert.True(Near(-2000));
     }
 
     [Fact]
