@@ -13,24 +13,12 @@ namespace Treasure
     /// загадка и «холодно-горячо» — по ориентиру мира (сооружение, гробница, руины, ...). Найден — награды Event
     /// Rewards по уровню, запись в летописи, кто нашёл — в чате; не найден — пропал, новый через неделю.
     /// </summary>
-    [BepInPlugin("elralix.Treasure", "Treasure", "0.1.6")]
+    [BepInPlugin(Guid, Name, Version)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "elralix.Treasure";
         public const string Name = "Treasure";
         public const string Version = "0.1.6";
-
-        /// <summary>
-        /// Each entry is tier:item:min:max. Tier 0 lines go into every treasure; tier N lines only
-        /// into treasures of biome tier N.
-        /// </summary>
-        private const string LootDefaults = "0:Coins:200:400, 0:Ruby:2:4, 0:AmberPearl:2:5, 0:Amber:3:6, 1:DeerHide:10:20, 2:Copper:20:40, 2:Tin:20:30, 3:Iron:20:40, 3:SilverNecklace:1:2, 4:Silver:20:40, 4:SilverNecklace:2:3, 5:BlackMetal:20:40, 5:SilverNecklace:2:4, 6:Eitr:10:20, 6:SilverNecklace:3:5, 7:FlametalNew:10:20, 7:SilverNecklace:3:5";
-
-        /// <summary>
-        /// Each entry is location prefix=name in the genitive case, used as "from the …" in the
-        /// riddle text.
-        /// </summary>
-        private const string LandmarkDefaults = "StartTemple=древнего святилища, Eikthyrnir=алтаря Эйктюра, GDKing=алтаря Древнего, Bonemass=алтаря Массы костей, Dragonqueen=алтаря Модер, GoblinKing=алтаря Яглута, Mistlands_DvergrBossEntrance=логова Королевы, FaderLocation=алтаря Фадера, Vendor_BlackForest=лавки Халдора, Hildir_camp=лагеря Хильдир, BogWitch=хижины ведьмы, SunkenCrypt=затопленного склепа, Crypt=склепа, TrollCave=пещеры тролля, StoneTowerRuins=каменной башни, StoneHenge=каменного круга, ShipWreck=обломков корабля, WoodHouse=заброшенного дома, WoodFarm=заброшенной фермы, WoodVillage=заброшенной деревни, MountainCave=горной пещеры, DrakeNest=гнезда дрейков, AbandonedLogCabin=бревенчатой хижины, GoblinCamp=лагеря фулингов, TarPit=смоляной ямы, Mistlands_DvergrTownEntrance=поселения двергов, Mistlands_Giant=останков великана, Mistlands_Harbour=гавани двергов, Runestone=рунного камня, Dolmen=дольмена, CharredFortress=крепости обугленных, MorgenHole=норы моргена, Ruin=руин, BearCave=берлоги, AshlandRuins=пепельных руин, CharredRuins=обугленных руин, CharredTowerRuins=обугленной башни, FortressRuins=руин крепости, GoblinHut=хижины фулингов, Greydwarf_camp=стоянки карликов, Grave=могилы, MountainGrave=горной могилы, MountainWell=горного колодца, Hildir_cave=пещеры Хильдир, Hildir_crypt=склепа Хильдир, Hildir_plainsfortress=крепости Хильдир, InfestedTree=заражённого дерева, LumberCamp=лесопилки, Mistlands_Excavation=раскопок двергов, Mistlands_GuardTower=башни двергов, Mistlands_Lighthouse=маяка двергов, Mistlands_Statue=статуи двергов, Mistlands_Swords=мечей великана, Mistlands_Viaduct=виадука двергов, Mistlands_RockSpire=скального шпиля, IcePond=ледяного пруда, StoneCircle=каменного круга, StoneHouse=каменного дома, StoneTower=каменной башни, SwampHut=болотной хижины, SulfurArch=серной арки, PlaceofMystery=таинственного места, Mistlands_RoadPost=дорожного столба, DrakeLorestone=камня дрейков";
 
         internal static ManualLogSource Log;
         internal static ConfigEntry<bool> Enabled;
@@ -50,8 +38,8 @@ namespace Treasure
         internal static ConfigEntry<string> LootText;
         internal static ConfigEntry<string> LandmarksText;
         /// <summary>Пулы наград нашедшему по уровням биома.</summary>
-        internal static readonly ConfigEntry<string>[] RewardPool = new ConfigEntry<string>[9];
-        internal static readonly ConfigEntry<int>[] RewardCount = new ConfigEntry<int>[9];
+        internal static readonly ConfigEntry<string>[] RewardPool = new ConfigEntry<string>[Biomes.MaxTier + 1];
+        internal static readonly ConfigEntry<int>[] RewardCount = new ConfigEntry<int>[Biomes.MaxTier + 1];
 
         internal static List<LootLine> LootLines = new List<LootLine>();
         internal static List<KeyValuePair<string, string>> LandmarkTable = new List<KeyValuePair<string, string>>();
@@ -76,9 +64,9 @@ namespace Treasure
             HotRadius = Config.Bind("Heat", "HotRadius", 100f, "«Горячо», м.");
             CloseRadius = Config.Bind("Heat", "CloseRadius", 30f, "«Совсем рядом», м.");
             HeatCooldownSeconds = Config.Bind("Heat", "CooldownSeconds", 30f, "Не чаще раза в столько секунд на игрока (если не стало ближе).");
-            LootText = Config.Bind("Loot", "Items", LootDefaults, "уровень:Предмет:от:до через запятую; уровень 0 — в любом кладе, N — в кладе биома уровня N.");
-            LandmarksText = Config.Bind("Riddle", "Landmarks", LandmarkDefaults, "ПрефиксЛокации=название в родительном падеже («от склепа») через запятую.");
-            for (int tier = 1; tier <= 8; tier++)
+            LootText = Config.Bind("Loot", "Items", Loot.Default, "уровень:Предмет:от:до через запятую; уровень 0 — в любом кладе, N — в кладе биома уровня N.");
+            LandmarksText = Config.Bind("Riddle", "Landmarks", Landmarks.Default, "ПрефиксЛокации=название в родительном падеже («от склепа») через запятую.");
+            for (int tier = 1; tier <= Biomes.MaxTier; tier++)
             {
                 RewardPool[tier] = Config.Bind("Tier" + tier, "RewardPool", "", "Награды Event Rewards нашедшему клад этого уровня (уровень — самый поздний открытый биом) через запятую.");
                 RewardCount[tier] = Config.Bind("Tier" + tier, "RewardCount", 2, "Наград нашедшему.");
