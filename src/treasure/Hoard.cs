@@ -21,7 +21,6 @@ namespace Treasure
         private static readonly System.Random Rng = new System.Random();
         /// <summary>Радиус мира, м.</summary>
         private const float WorldRadius = 9800f;
-        private const string TagKey = "elralix.Treasure.tag";
 
         /// <summary>
         /// Keyed per world. Invalid file-name characters are stripped from the world name, so two
@@ -158,16 +157,16 @@ namespace Treasure
             // searched for near the saved position, first by tag and then by prefab, and the new
             // id is saved.
             ZDO z = ZDOMan.instance.GetZDO(new ZDOID(_state.ChestUser, _state.ChestId));
-            if (z != null && z.GetString(TagKey, "") == Tag(_state.HiddenAt)) return z;
+            if (z != null && z.GetString(World.TagKey, "") == Tag(_state.HiddenAt)) return z;
             Vector3 p = new Vector3((float)_state.X, (float)_state.Y, (float)_state.Z);
-            z = World.Tagged(p, 1, TagKey, Tag(_state.HiddenAt)).FirstOrDefault() ?? World.ChestAt(p, Plugin.ChestPrefab.Value);
+            z = World.Tagged(p, 1, World.TagKey, Tag(_state.HiddenAt)).FirstOrDefault() ?? World.ChestAt(p, Plugin.ChestPrefab.Value);
             if (z != null)
             {
                 _state.ChestUser = z.m_uid.UserID;
                 _state.ChestId = z.m_uid.ID;
                 // A chest found by prefab alone gets the tag written onto it, so the next lookup
                 // can match by tag.
-                if (z.GetString(TagKey, "") == "") z.Set(TagKey, Tag(_state.HiddenAt));
+                if (z.GetString(World.TagKey, "") == "") z.Set(World.TagKey, Tag(_state.HiddenAt));
                 Save();
                 Plugin.Log.LogInfo(string.Format("Клад: сундук найден на месте после перезапуска ({0}).", z.m_uid));
             }
@@ -268,12 +267,12 @@ namespace Treasure
             }
             // The interval schedule is saved beforehand, so a failed hide through a command leaves
             // the planned time as the only change.
-            double farewell = _state.NextAt;
+            double scheduled = _state.NextAt;
             TryHide(now);
             if (!_state.Active)
             {
                 // Не вышло — расписание прежнее.
-                _state.NextAt = farewell;
+                _state.NextAt = scheduled;
                 Save();
                 return "клад не спрятан: " + _lastWait + "; следующий — по расписанию"
                     + (was != "" ? " (прежний: " + was + ")" : "");
@@ -392,7 +391,6 @@ namespace Treasure
                 center = players[Rng.Next(players.Count)].Pos;
                 radius = Plugin.SearchRadius.Value;
             }
-            List<KeyValuePair<string, int>> contents; Vector3 chest; ZDO chestZdo; int placedCount; string riddle;
             for (int attempt = 0; attempt < 4000 && !placed; attempt++)
             {
                 // Равновероятно по площади круга, с центра мира или от игрока.
@@ -426,17 +424,17 @@ namespace Treasure
             }
 
             // Содержимое кладётся при создании сундука.
-            contents = Loot.Roll(Plugin.LootLines, tier, Rng);
+            List<KeyValuePair<string, int>> contents = Loot.Roll(Plugin.LootLines, tier, Rng);
             // The depth is clamped to be non-negative, so the chest is never placed above the
             // surface.
-            chest = anchor + Vector3.down * Mathf.Max(0f, Plugin.ChestDepth.Value);
-            chestZdo = World.CreateChest(Plugin.ChestPrefab.Value, chest, contents, Tag(now), out placedCount);
+            Vector3 chest = anchor + Vector3.down * Mathf.Max(0f, Plugin.ChestDepth.Value);
+            ZDO chestZdo = World.CreateChest(Plugin.ChestPrefab.Value, chest, contents, Tag(now), out int placedCount);
             if (chestZdo == null)
             {
                 Wait(now, 3600, "префаб " + Plugin.ChestPrefab.Value + " не сундук");
                 return;
             }
-            riddle = landmark != null
+            string riddle = landmark != null
                 ? Riddle.Text(tier, landmark, landmarkPos.x, landmarkPos.z, anchor.x, anchor.z)
                 : Riddle.Text(tier, null, 0f, 0f, anchor.x, anchor.z);
 
