@@ -89,16 +89,14 @@ internal static class World
             .ToList();
 
     // ─────────────────── место: сектор мира и суша
-    static List<ZDO>[] _bySector;
-
     static List<ZDO> ZoneObjects(Vector2s zone)
     {
         // The sector array is read by reflection from the current ZDOMan.instance, so a world loaded
         // later in the same session is picked up.
-        _bySector = (List<ZDO>[])AccessTools.Field(typeof(ZDOMan), "m_objectsBySector").GetValue(ZDOMan.instance);
+        var bySector = (List<ZDO>[])AccessTools.Field(typeof(ZDOMan), "m_objectsBySector").GetValue(ZDOMan.instance);
         uint sector = ZoneSystem.SectorToIndex(zone).Sector;
         // Sectors outside the array count as empty.
-        List<ZDO> objects = sector < _bySector.Length ? _bySector[sector] : null;
+        List<ZDO> objects = sector < bySector.Length ? bySector[sector] : null;
         // A copy is returned so callers can iterate even if the live sector list changes.
         return objects == null ? new List<ZDO>() : new List<ZDO>(objects);
     }
