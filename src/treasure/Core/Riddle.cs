@@ -38,10 +38,9 @@ public static class Riddle
             + " км " + Direction(0, 0, toX, toZ) + " от центра";
         if (landmark != null)
         {
-            // The distance from the landmark is in metres despite the variable name, and it is
-            // rounded by RoundDistance.
-            double legKm = Math.Sqrt((toX - markX) * (toX - markX) + (toZ - markZ) * (toZ - markZ));
-            text += $"{Separator}{RoundDistance(legKm)} м {Direction(markX, markZ, toX, toZ)} от {landmark}";
+            // The distance from the landmark is in metres, rounded by RoundDistance.
+            double legMeters = Math.Sqrt((toX - markX) * (toX - markX) + (toZ - markZ) * (toZ - markZ));
+            text += $"{Separator}{RoundDistance(legMeters)} м {Direction(markX, markZ, toX, toZ)} от {landmark}";
         }
         return text;
     }
@@ -49,15 +48,15 @@ public static class Riddle
     /// <summary>Сторона света из восьми, по ближайшим 45°.</summary>
     public static string Direction(double fromX, double fromZ, double toX, double toZ)
     {
-        const double Portion = 45.0;
+        const double Step = 45.0;
         // Angle 0 points to +X (east) and 90 to +Z (north), which matches the order of Directions.
         double angle = Math.Atan2(toZ - fromZ, toX - fromX) * 180.0 / Math.PI;
         // The angle is normalised to 0..360 so that a negative atan2 result maps to a valid index.
         angle = ((angle % 360.0) + 360.0) % 360.0;
         // The % 8 wraps angles near 360° back to east. For example, 350° rounds to 8, which
         // becomes 0.
-        int scale = (int)Math.Round(angle / Portion) % 8;
-        return Directions[scale];
+        int octant = (int)Math.Round(angle / Step) % 8;
+        return Directions[octant];
     }
 
     // Для доски — по строкам, для чата — в одну строку.
